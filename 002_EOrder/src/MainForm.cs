@@ -235,7 +235,7 @@ internal sealed class MainForm : Form
         }
 
         // The sale load runs synchronously on the UI thread despite the async signature.
-        var (sale, logExtra) = Program.TryLoadSale(_launch, persistSqlSettings: true);
+        var (sale, logExtra) = Program.TryLoadSale(_launch, forceSqlRefresh: true);
         _sale = sale;
         // A new load drops the previous send result so it is not shown against a different
         // document.
@@ -271,7 +271,7 @@ internal sealed class MainForm : Form
 
         try
         {
-            var outcome = await Program.TrySendOrderAsync(_sale);
+            var outcome = await Program.TrySendSaleAsync(_sale);
             _sendOk = outcome.Ok;
             _sendStatus = outcome.UserMessage;
             AppendLog(Environment.NewLine + outcome.Log.TrimEnd());

@@ -272,7 +272,7 @@ internal static class Program
     /// earlier failure returns before the platform is contacted. ConfigureAwait(true) resumes on
     /// the captured context, so callers on the UI thread can touch controls afterwards.
     /// </summary>
-    internal static async Task<SendOutcome> TrySendOrderAsync(
+    internal static async Task<SendOutcome> TrySendSaleAsync(
         SaleDocument sale,
         CancellationToken ct = default)
     {

@@ -95,9 +95,9 @@ internal static class Program
     /// <summary>Диагностика: чете App.config и пробва SQL връзката.</summary>
     private static int RunProbeConfig()
     {
-        // This diagnostic always reloads the settings and may prompt the user, unlike the silent
+        // This diagnostic re-reads both the Print Center's config and the environment, unlike the
         // resolves used elsewhere.
-        var r = SqlConnectionResolver.Resolve(forceRefresh: true, interactive: true);
+        var r = SqlConnectionResolver.Resolve(forcePrintCenterRefresh: true, forceEnvRefresh: true);
         string log = r.Log.Trim();
         if (r.Ok && r.Settings != null)
         {
@@ -281,9 +281,9 @@ internal static class Program
     /// <summary>Проверява лиценза и изпраща продажбата. Връзката — само от базата.</summary>
     internal static async Task<SendOutcome> TrySendSaleAsync(SaleDocument sale, CancellationToken ct = default)
     {
-        // The connection comes from cached settings without a prompt, so a send never opens a
-        // dialog for the database.
-        var resolved = SqlConnectionResolver.Resolve(forceRefresh: false, interactive: false);
+        // The connection comes from the sources already read, so a send does not re-read the
+        // configuration.
+        var resolved = SqlConnectionResolver.Resolve(forcePrintCenterRefresh: false, forceEnvRefresh: false);
         if (!resolved.Ok || resolved.Settings == null)
         {
             return SendOutcome.Fail("Няма SQL връзка за ключа към платформата.", null);
