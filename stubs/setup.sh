@@ -5,7 +5,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
 need=()
-for p in mono-devel libmono-system-windows-forms4.0-cil xvfb xauth mariadb-server; do
+for p in mono-devel libmono-system-windows-forms4.0-cil xvfb xauth mariadb-server fonts-dejavu-core; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ "${#need[@]}" -gt 0 ]; then

@@ -93,3 +93,14 @@ CREATE USER IF NOT EXISTS 'erp'@'127.0.0.1' IDENTIFIED BY 'erp';
 GRANT ALL PRIVILEGES ON erp.* TO 'erp'@'localhost';
 GRANT ALL PRIVILEGES ON erp.* TO 'erp'@'127.0.0.1';
 FLUSH PRIVILEGES;
+
+-- The Manager's remembered links from platform sellers to our partners, with the deliveries from
+-- each seller still waiting for acceptance.
+CREATE TABLE erp.PartnerBridges (
+  ID INT PRIMARY KEY AUTO_INCREMENT,
+  SellerName VARCHAR(200) NOT NULL,
+  SellerBulstat VARCHAR(20) NOT NULL DEFAULT '',
+  SellerTenantKey VARCHAR(100) NOT NULL,
+  SellerLocalPartnerId INT NOT NULL,
+  PendingDeliveries INT NOT NULL DEFAULT 0
+);

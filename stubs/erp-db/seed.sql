@@ -31,3 +31,7 @@ INSERT INTO Operations (OperType, Acct, Date, PartnerID, ObjectID, OperatorID, G
   (12, 1002, '2026-12-02 09:00:00', 5, 2, 2, 4, 10, 1.50, 2.10, 0, 1, '', ''),
   (2, 2001, '2026-12-03 14:30:00', 3, 2, 2, 2, 6, 0.80, 1.20, 0, 1, '', 'Продажба на клиент'),
   (2, 2001, '2026-12-03 14:30:00', 3, 2, 2, 4, 3, 1.50, 2.10, 5, 1, '', 'Продажба на клиент');
+
+INSERT INTO PartnerBridges (SellerName, SellerBulstat, SellerTenantKey, SellerLocalPartnerId, PendingDeliveries) VALUES
+  ('Доставчик Алфа ООД', '112233445', 'tenant-alfa', 2, 2),
+  ('Гама Трейд ООД', '556677889', 'tenant-gama', 5, 0);

@@ -110,8 +110,10 @@ public static class LocalNoticeStore
                 }
             }
 
-            // 2) purge expired again, след upsert
+            // 2) purge expired again, след upsert; an incoming notice that has already expired is
+            // not kept, so it is not reported as new either
             existing.RemoveAll(n => IsExpired(n, now));
+            newlyAdded.RemoveAll(n => IsExpired(n, now));
             SaveUnlocked(existing);
             return newlyAdded;
         }

@@ -360,8 +360,8 @@ public sealed class MetroInboxService
             managerApi,
             meta.SellerBulstat,
             cancellationToken,
-            sellerNameHint: meta.SellerName,
-            sellerTenantKeyHint: meta.SellerTenantKey).ConfigureAwait(false);
+            sellerName: meta.SellerName,
+            sellerTenantKey: meta.SellerTenantKey).ConfigureAwait(false);
         MicroinvestDraftAdapter.ApplyPartnerResolve(meta, partner);
         MicroinvestDraftAdapter.ApplyLocalObjectOperator(settings, meta);
 
