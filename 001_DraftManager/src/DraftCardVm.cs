@@ -149,7 +149,7 @@ public class DraftCardVm : INotifyPropertyChanged
     /// of it.
     /// </summary>
     public Visibility MapButtonVisibility =>
-        (Card.Kind is DraftKind.Baseline or DraftKind.Order)
+        (Card.Kind is DraftKind.Delivery or DraftKind.Order)
         && Card.IsElectronicDelivery
         && !Card.IsClaimOffer
         && ShowMapButton
@@ -158,7 +158,7 @@ public class DraftCardVm : INotifyPropertyChanged
             : Visibility.Collapsed;
 
     public Visibility PartnerSelectVisibility =>
-        (Card.Kind is DraftKind.Baseline or DraftKind.Order)
+        (Card.Kind is DraftKind.Delivery or DraftKind.Order)
         && Card.IsElectronicDelivery
         && !Card.IsClaimOffer
         && Card.ElectronicMeta?.PartnerSelectionRequired == true

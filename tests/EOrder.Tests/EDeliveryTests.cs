@@ -55,7 +55,7 @@ public class EDeliveryTests
     }
 
     [Fact]
-    public void Without_a_document_the_settings_come_first_and_the_next_send_uses_them()
+    public async Task Without_a_document_the_settings_come_first_and_the_next_send_uses_them()
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(_dir, Exe) + "\"") { UseShellExecute = false };
         psi.EnvironmentVariables["PRINT_CENTER_CONFIG"] = _config;
@@ -85,7 +85,7 @@ public class EDeliveryTests
 
             Delivery.MicroinvestConfiguration.EnsureEikToken(TestEnv.ConnectionString);
             var sale = Delivery.SaleDocumentReader.Load(TestEnv.ConnectionString, 2001, 2, out _)!;
-            var outcome = Delivery.GlobalGoodsSender.SendAsync(TestEnv.ConnectionString, sale).GetAwaiter().GetResult();
+            var outcome = await Delivery.GlobalGoodsSender.SendAsync(TestEnv.ConnectionString, sale);
             Assert.True(outcome.Ok, outcome.Log);
             Assert.Contains($"POST http://127.0.0.1:{port}/api/documents", outcome.Log);
         }
