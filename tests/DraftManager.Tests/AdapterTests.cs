@@ -2,6 +2,7 @@ using System.Xml.Linq;
 using DraftManager.Models;
 using DraftManager.Services;
 using DraftManager.Services.Erp;
+using EdiSuite.Tests;
 using Xunit;
 
 namespace DraftManager.Tests;
@@ -27,7 +28,7 @@ public class AdapterTests : IDisposable
 
     private static string Stub()
     {
-        var path = Path.Combine(TestEnv.TempDir(), "Operation_Delivery_e.xml");
+        var path = Path.Combine(TestSupport.TempDir(), "Operation_Delivery_e.xml");
         File.WriteAllText(path, "<Operation><PartnerID>0</PartnerID><ObjectID>0</ObjectID><OperatorID>0</OperatorID><DataTable /></Operation>");
         return path;
     }

@@ -1,5 +1,6 @@
 using DraftManager.Models;
 using DraftManager.Services;
+using EdiSuite.Tests;
 using Xunit;
 
 namespace DraftManager.Tests;
@@ -21,7 +22,7 @@ public class BoardTests
     [Fact]
     public void Pending_drafts_of_the_kind_newest_first_with_rows_sums_and_meta()
     {
-        var folder = TestEnv.TempDir();
+        var folder = TestSupport.TempDir();
         var t = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
         var older = Draft(folder, "Operation_Delivery_1.xml", t, (2, 10, 15, 0), (1, 4, 6, 50));
         var newer = Draft(folder, "Operation_Delivery_2.xml", t.AddHours(1), (3, 1.5, 2, 0));
@@ -48,7 +49,7 @@ public class BoardTests
     [Fact]
     public void The_active_target_stays_while_it_is_there()
     {
-        var folder = TestEnv.TempDir();
+        var folder = TestSupport.TempDir();
         var t = DateTime.UtcNow.AddMinutes(-5);
         var first = Draft(folder, "Operation_Order_1.xml", t, (1, 1, 1, 0));
         var second = Draft(folder, "Operation_Order_2.xml", t.AddMinutes(1), (1, 1, 1, 0));
@@ -62,7 +63,7 @@ public class BoardTests
     [Fact]
     public void A_taken_draft_name_reserves_the_next_free_one()
     {
-        var folder = TestEnv.TempDir();
+        var folder = TestSupport.TempDir();
         File.WriteAllText(Path.Combine(folder, "Operation_Delivery_metro_X.xml"), "");
         var first = DraftIngestService.ReserveUniquePath(folder, "Operation_Delivery_metro_X.xml");
         var second = DraftIngestService.ReserveUniquePath(folder, "Operation_Delivery_metro_X.xml");

@@ -2,6 +2,7 @@ using System.Xml.Linq;
 using DraftManager.Models;
 using DraftManager.Services;
 using DraftManager.Services.Metro;
+using EdiSuite.Tests;
 using Xunit;
 
 namespace DraftManager.Tests;
@@ -13,7 +14,7 @@ public class MetroImportTests : IDisposable
     private readonly System.Diagnostics.Process _manager;
     private readonly System.Diagnostics.Process _metro;
     private readonly AppSettings _settings;
-    private readonly string _waiting = TestEnv.TempDir();
+    private readonly string _waiting = TestSupport.TempDir();
     private readonly string _processedStore = Path.Combine(AppContext.BaseDirectory, "metro-processed-transactions.json");
 
     public MetroImportTests()
@@ -21,8 +22,8 @@ public class MetroImportTests : IDisposable
         TestEnv.Sql("DELETE FROM Goods WHERE BarCode1 = @p0", NewGoodBarcode);
         File.Delete(_processedStore);
         (_manager, _settings) = TestEnv.StartManager();
-        var port = TestEnv.FreePort();
-        _metro = TestEnv.StartStub("metro", port, Path.Combine(TestEnv.Root, "stubs", "metro-data.json"));
+        var port = TestSupport.FreePort();
+        _metro = TestSupport.StartStub("metro", port, Path.Combine(TestSupport.Root, "stubs", "metro-data.json"));
         Environment.SetEnvironmentVariable(MetroEInvoiceClient.BaseUrlEnvVar, $"http://127.0.0.1:{port}");
         _settings.MetroImportEnabled = true;
         _settings.MetroEmail = "buyer@shop.test";

@@ -1,6 +1,7 @@
 extern alias edelivery;
 using System.Diagnostics;
 using System.Windows.Forms;
+using EdiSuite.Tests;
 using Xunit;
 using Delivery = edelivery::EOrder;
 
@@ -57,23 +58,19 @@ public class EDeliveryTests
     [Fact]
     public async Task Without_a_document_the_settings_come_first_and_the_next_send_uses_them()
     {
-        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(_dir, Exe) + "\"") { UseShellExecute = false };
-        psi.EnvironmentVariables["PRINT_CENTER_CONFIG"] = _config;
-        using (var p = Process.Start(psi)!)
+        using (var p = TestEnv.Start(_dir, Exe, _config, null))
         {
-            string logs = Path.Combine(_dir, "logs");
-            var deadline = DateTime.Now.AddSeconds(60);
-            while (!(Directory.Exists(logs) && Directory.GetFiles(logs, "intake_*.log").Length > 0) && DateTime.Now < deadline)
-                Thread.Sleep(200);
-            Thread.Sleep(1000);
-            Assert.False(p.HasExited);
+            Assert.Contains("Note: expected args", TestSupport.WaitForIntakeLog(_dir, p));
             p.Kill();
         }
 
-        int port = TestEnv.FreePort();
-        using Process platform = TestEnv.StartStub("platform", port);
+        int port = TestSupport.FreePort();
+        using Process platform = TestSupport.StartStub("platform", port);
         try
         {
+            // A form installs the Windows Forms context on this thread; the awaits below must not
+            // wait for its message loop.
+            var testContext = SynchronizationContext.Current;
             using (var form = new edelivery::EDelivery.AppSettingsForm(Delivery.AppSettings.LoadOrNew()))
             {
                 form.Show();
@@ -82,6 +79,8 @@ public class EDeliveryTests
                     .Single(b => b.Text == "Запиши").PerformClick();
                 Assert.Equal(DialogResult.OK, form.DialogResult);
             }
+
+            SynchronizationContext.SetSynchronizationContext(testContext);
 
             Delivery.MicroinvestConfiguration.EnsureEikToken(TestEnv.ConnectionString);
             var sale = Delivery.SaleDocumentReader.Load(TestEnv.ConnectionString, 2001, 2, out _)!;

@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using System.Diagnostics;
+using EdiSuite.Tests;
 using Xunit;
 
 namespace EOrder.Tests;
@@ -18,20 +18,10 @@ public class FormTests
     public void The_exe_without_a_document_opens_the_main_window_with_the_report()
     {
         string dir = TestEnv.CopyOfExe("002_EOrder");
-        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "e-order.exe") + "\"") { UseShellExecute = false };
-        psi.EnvironmentVariables["PRINT_CENTER_CONFIG"] = TestEnv.PrintCenterConfigCopy();
-        using var p = Process.Start(psi)!;
+        using var p = TestEnv.Start(dir, "e-order.exe", TestEnv.PrintCenterConfigCopy(), null);
         try
         {
-            string logs = Path.Combine(dir, "logs");
-            var deadline = DateTime.Now.AddSeconds(60);
-            while (!(Directory.Exists(logs) && Directory.GetFiles(logs, "intake_*.log").Length > 0) && DateTime.Now < deadline)
-                Thread.Sleep(200);
-            Thread.Sleep(1000);
-
-            // The window stays open for the user.
-            Assert.False(p.HasExited);
-            string log = File.ReadAllText(Directory.GetFiles(logs, "intake_*.log").Single());
+            string log = TestSupport.WaitForIntakeLog(dir, p);
             Assert.Contains("Note: expected args", log);
             Assert.Contains("— успешна.", log);
         }
@@ -45,7 +35,7 @@ public class FormTests
     public void Reload_reads_the_order_into_the_window_and_its_log_file_and_offers_sending()
     {
         Environment.SetEnvironmentVariable(SqlConnectionResolver.PrintCenterConfigEnvVar, TestEnv.PrintCenterConfigCopy());
-        string logPath = Path.Combine(TestEnv.TempDir(), "intake.log");
+        string logPath = Path.Combine(TestSupport.TempDir(), "intake.log");
         var launch = PrintCenterLaunch.Parse(new[] { "1001", "12" });
         using var form = new MainForm("e-order", "report", logPath, launch);
         form.Show();

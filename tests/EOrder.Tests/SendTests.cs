@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using EdiSuite.Tests;
 using Xunit;
 
 namespace EOrder.Tests;
@@ -10,12 +11,12 @@ namespace EOrder.Tests;
 /// </summary>
 public class SendTests : IDisposable
 {
-    private readonly int _port = TestEnv.FreePort();
+    private readonly int _port = TestSupport.FreePort();
     private readonly System.Diagnostics.Process _platform;
 
     public SendTests()
     {
-        _platform = TestEnv.StartStub("platform", _port);
+        _platform = TestSupport.StartStub("platform", _port);
         PointPlatformAt($"http://127.0.0.1:{_port}");
     }
 
@@ -68,7 +69,7 @@ public class SendTests : IDisposable
     public async Task An_unreachable_platform_gives_the_failure_message()
     {
         MicroinvestConfiguration.EnsureEikToken(TestEnv.ConnectionString);
-        PointPlatformAt($"http://127.0.0.1:{TestEnv.FreePort()}");
+        PointPlatformAt($"http://127.0.0.1:{TestSupport.FreePort()}");
 
         SendOutcome outcome = await GlobalGoodsSender.SendAsync(TestEnv.ConnectionString, Load(2001, 2));
 

@@ -160,32 +160,12 @@ public sealed class ManagerApiClient
         if (string.IsNullOrWhiteSpace(settings.ManagerApiToken))
             return (false, "Липсва API ключ към Мениджъра.", null);
 
-        try
-        {
-            using var req = new HttpRequestMessage(method, $"http://{settings.ManagerHost}:{settings.ManagerPort}{pathAndQuery}");
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.ManagerApiToken);
-            if (payload != null)
-                req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
+        using var req = new HttpRequestMessage(method, $"http://{settings.ManagerHost}:{settings.ManagerPort}{pathAndQuery}");
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.ManagerApiToken);
+        if (payload != null)
+            req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
 
-            using var resp = await Http.SendAsync(req, cancellationToken).ConfigureAwait(false);
-            var text = await resp.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            JToken? body = null;
-            try
-            {
-                body = string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
-            }
-            catch (JsonException)
-            {
-                // reported by the status below
-            }
-
-            if (!resp.IsSuccessStatusCode)
-                return (false, $"Мениджър: HTTP {(int)resp.StatusCode} {(string?)(body as JObject)?["error"]}".TrimEnd(), null);
-            return (true, null, body);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (false, "Мениджърът не е достъпен: " + ex.Message, null);
-        }
+        var (ok, reached, error, body) = await JsonHttp.SendAsync(Http, req, cancellationToken).ConfigureAwait(false);
+        return ok ? (true, null, body) : (false, (reached ? "Мениджър: " : "Мениджърът не е достъпен: ") + error, null);
     }
 }

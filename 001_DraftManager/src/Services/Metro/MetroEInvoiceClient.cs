@@ -165,32 +165,12 @@ public sealed class MetroEInvoiceClient
     private static async Task<(bool Ok, string? Error, JToken? Body)> SendAsync(
         HttpMethod method, string pathAndQuery, string? accessToken, object? payload, CancellationToken cancellationToken)
     {
-        try
-        {
-            using var req = new HttpRequestMessage(method, BaseUrl + pathAndQuery);
-            if (!string.IsNullOrEmpty(accessToken))
-                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-            if (payload != null)
-                req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-            using var resp = await Http.SendAsync(req, cancellationToken).ConfigureAwait(false);
-            var text = await resp.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-            JToken? body = null;
-            try
-            {
-                body = string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
-            }
-            catch (JsonException)
-            {
-                // reported by the status below
-            }
-
-            return resp.IsSuccessStatusCode
-                ? (true, null, body)
-                : (false, $"HTTP {(int)resp.StatusCode} {(string?)(body as JObject)?["error"]}".TrimEnd(), null);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (false, ex.Message, null);
-        }
+        using var req = new HttpRequestMessage(method, BaseUrl + pathAndQuery);
+        if (!string.IsNullOrEmpty(accessToken))
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        if (payload != null)
+            req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
+        var (ok, _, error, body) = await JsonHttp.SendAsync(Http, req, cancellationToken).ConfigureAwait(false);
+        return (ok, error, body);
     }
 }
