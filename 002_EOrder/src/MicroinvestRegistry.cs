@@ -33,7 +33,7 @@ internal static class MicroinvestRegistry
         try
         {
             using RegistryKey? programs = Registry.CurrentUser.OpenSubKey(ProgramsKey, writable: true);
-            if (programs?.OpenSubKey(name) is null)
+            if (programs is null || !programs.GetSubKeyNames().Contains(name, StringComparer.OrdinalIgnoreCase))
                 return (true, $"Няма регистрация на {name} за премахване.");
 
             programs.DeleteSubKeyTree(name);
