@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         if (target != null && string.Equals(target.FilePath, _active.TargetPath, StringComparison.OrdinalIgnoreCase))
         {
             _active.MissingTargetPolls = 0;
-            ActiveBannerText.Text = $"Активна чернова ({kind.DisplayName()}): {new DraftCardVm(target, _cache).FileName}";
+            ActiveBannerText.Text = $"Активна чернова ({kind.DisplayName()}): {target.FileName}";
             ActiveBanner.Visibility = Visibility.Visible;
             return;
         }
