@@ -1,9 +1,11 @@
 using System.ComponentModel;
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using DraftManager.Models;
 using DraftManager.Services;
+using DraftManager.Services.Erp;
 using DraftManager.Services.Metro;
 using DraftManager.Views;
 
@@ -175,6 +177,48 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(this, "Черновата не е преместена: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        RefreshBoard();
+    }
+
+    /// <summary>Offers the partners that share the draft's seller EIK, as a menu on the card's button.</summary>
+    private async void ChoosePartner_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button || button.DataContext is not DraftCardVm { Card.ElectronicMeta: { } meta } vm)
+            return;
+
+        var resolved = await MicroinvestDraftAdapter.ResolvePartnerDetailedAsync(_settings, _api, meta.SellerBulstat,
+            sellerName: meta.SellerName, sellerTenantKey: meta.SellerTenantKey);
+        if (resolved.Candidates.Count == 0)
+        {
+            StatusText.Text = "Няма партньори с ЕИК " + meta.SellerBulstat + " (или Manager не отговаря).";
+            return;
+        }
+
+        var menu = new ContextMenu { PlacementTarget = button };
+        foreach (var match in resolved.Candidates)
+        {
+            var item = new MenuItem { Header = $"{match.Name} ({match.Id})" };
+            item.Click += (_, _) => ChoosePartner(vm.Card.FilePath, meta, match);
+            menu.Items.Add(item);
+        }
+        menu.IsOpen = true;
+    }
+
+    /// <summary>The chosen partner goes into the meta and the draft's header, and is remembered for that seller.</summary>
+    private void ChoosePartner(string xmlPath, ElectronicDeliveryMapMeta meta, PartnerBulstatMatch match)
+    {
+        try
+        {
+            MicroinvestDraftAdapter.ApplyPartnerResolve(meta, new PartnerResolveResult(match.Id, match.Discount, false, [match]));
+            meta.SaveBeside(xmlPath);
+            DeliveryMapXmlRewriter.SetHeaderIds(xmlPath, meta.PartnerId, meta.ObjectId, meta.OperatorId);
+            EikPartnerMapStore.Remember(meta.SellerBulstat, meta.SellerTenantKey, match.Id);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Партньорът не е записан: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         RefreshBoard();

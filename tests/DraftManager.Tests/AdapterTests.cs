@@ -73,7 +73,7 @@ public class AdapterTests : IDisposable
         Assert.Equal("0", XDocument.Load(xml).Root!.Element("PartnerID")!.Value);
         Assert.False(DraftCard.TryParse(xml, DraftKind.Delivery)!.CanActivateElectronic);
 
-        File.WriteAllText(_map, "[{\"Eik\":\"556677889\",\"TenantKey\":\"tenant-gama\",\"PartnerId\":6}]");
+        EikPartnerMapStore.Remember("556677889", "tenant-gama", 6);
         meta.SellerTenantKey = "tenant-gama";
         await Apply(xml, meta);
         Assert.Equal((6, false), (meta.PartnerId, meta.PartnerSelectionRequired));

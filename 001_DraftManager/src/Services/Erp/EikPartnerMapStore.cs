@@ -22,17 +22,30 @@ public static class EikPartnerMapStore
     {
         try
         {
-            if (!File.Exists(FilePath))
-                return 0;
-            var entries = JsonConvert.DeserializeObject<List<Entry>>(File.ReadAllText(FilePath)) ?? new List<Entry>();
-            return entries.LastOrDefault(e =>
-                       string.Equals(MicroinvestDraftAdapter.NormalizeBulstat(e.Eik), eik, StringComparison.Ordinal)
-                       && string.Equals(e.TenantKey ?? "", tenantKey ?? "", StringComparison.OrdinalIgnoreCase))
-                   ?.PartnerId ?? 0;
+            return Load().LastOrDefault(e => Matches(e, eik, tenantKey))?.PartnerId ?? 0;
         }
         catch
         {
             return 0;
         }
     }
+
+    /// <summary>Remembers the operator's choice for that EIK and seller in place of an earlier one.</summary>
+    public static void Remember(string? eik, string? tenantKey, int partnerId)
+    {
+        var want = MicroinvestDraftAdapter.NormalizeBulstat(eik);
+        var entries = Load();
+        entries.RemoveAll(e => Matches(e, want, tenantKey));
+        entries.Add(new Entry { Eik = want, TenantKey = tenantKey, PartnerId = partnerId });
+        File.WriteAllText(FilePath, JsonConvert.SerializeObject(entries, Formatting.Indented));
+    }
+
+    private static List<Entry> Load() =>
+        File.Exists(FilePath)
+            ? JsonConvert.DeserializeObject<List<Entry>>(File.ReadAllText(FilePath)) ?? new List<Entry>()
+            : new List<Entry>();
+
+    private static bool Matches(Entry e, string eik, string? tenantKey) =>
+        string.Equals(MicroinvestDraftAdapter.NormalizeBulstat(e.Eik), eik, StringComparison.Ordinal)
+        && string.Equals(e.TenantKey ?? "", tenantKey ?? "", StringComparison.OrdinalIgnoreCase);
 }
