@@ -72,6 +72,19 @@ public class MetroImportTests : IDisposable
     }
 
     [Fact]
+    public async Task A_processed_list_that_cannot_be_read_stops_the_import_and_is_kept()
+    {
+        const string damaged = "[\"TX-1001\",";
+        File.WriteAllText(_processedStore, damaged);
+        var (created, error) = await new MetroInboxService().IngestAsync(_settings, _waiting, new ManagerApiClient());
+
+        Assert.Equal(0, created);
+        Assert.StartsWith("МЕТРО: не може да се прочете списъкът с обработените фактури — ", error);
+        Assert.Empty(Directory.GetFiles(_waiting));
+        Assert.Equal(damaged, File.ReadAllText(_processedStore));
+    }
+
+    [Fact]
     public async Task Wrong_credentials_give_the_login_error()
     {
         _settings.MetroPassword = "wrong";

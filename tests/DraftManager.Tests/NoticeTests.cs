@@ -29,4 +29,16 @@ public class NoticeTests
         Assert.Equal(new[] { 1 }, LocalNoticeStore.Load().Select(n => n.Id));
         Assert.Equal(0, LocalNoticeStore.PurgeExpired());
     }
+
+    [Fact]
+    public void A_store_that_cannot_be_read_is_not_written_over()
+    {
+        var store = Path.Combine(AppContext.BaseDirectory, "draftmanager.notices.json");
+        const string damaged = "[{\"Id\":1,\"IsRead\":true},{\"Id\":\"x\"}]";
+        File.WriteAllText(store, damaged);
+
+        Assert.ThrowsAny<Exception>(() => LocalNoticeStore.Delete(2));
+        Assert.Equal(damaged, File.ReadAllText(store));
+        File.Delete(store);
+    }
 }

@@ -346,7 +346,12 @@ public class AppSettings
                 return new AppSettings();
 
             var json = File.ReadAllText(path);
-            var s = JsonConvert.DeserializeObject<AppSettings>(json) ?? new AppSettings();
+            // A value that can't be set, such as a secret protected for another Windows user,
+            // stays at its default; the rest of the file is still read.
+            var s = JsonConvert.DeserializeObject<AppSettings>(json, new JsonSerializerSettings
+            {
+                Error = (_, e) => e.ErrorContext.Handled = e.ErrorContext.Error is JsonSerializationException { InnerException: not null }
+            }) ?? new AppSettings();
             // Intervals of 2000 and 5000 ms, and non-positive ones, are reset to the 10 s default
             // along with other missing values.
             if (s.PollIntervalMs <= 0 || s.PollIntervalMs == 2000 || s.PollIntervalMs == 5000)
@@ -365,7 +370,7 @@ public class AppSettings
         }
         catch
         {
-            // An unreadable file or a failed decryption gives defaults rather than an exception.
+            // An unreadable or malformed file gives defaults rather than an exception.
             return new AppSettings();
         }
     }

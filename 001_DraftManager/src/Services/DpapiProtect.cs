@@ -17,7 +17,7 @@ public static class DpapiProtect
         return Convert.ToBase64String(data);
     }
 
-    /// <summary>Throws when the value wasn't protected by this user; AppSettings.Load then gives defaults.</summary>
+    /// <summary>Throws when the value wasn't protected by this user; AppSettings.Load then leaves that secret empty.</summary>
     public static string Unprotect(string? stored)
     {
         if (string.IsNullOrEmpty(stored))

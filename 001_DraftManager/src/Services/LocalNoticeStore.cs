@@ -157,6 +157,10 @@ public static class LocalNoticeStore
         }
     }
 
+    /// <summary>
+    /// Only a missing file gives an empty list; an unreadable or malformed one throws, so the
+    /// read-modify-write callers never write an emptied list over the stored notices.
+    /// </summary>
     private static List<LocalNotice> LoadUnlocked()
     {
         try
@@ -164,7 +168,7 @@ public static class LocalNoticeStore
             if (!File.Exists(StorePath)) return new List<LocalNotice>();
             return JsonConvert.DeserializeObject<List<LocalNotice>>(File.ReadAllText(StorePath)) ?? new List<LocalNotice>();
         }
-        catch
+        catch (FileNotFoundException)
         {
             return new List<LocalNotice>();
         }

@@ -76,7 +76,16 @@ public sealed class MetroInboxService
         if (!listOk)
             return (0, listErr);
 
-        var processed = MetroProcessedStore.Load();
+        HashSet<string> processed;
+        try
+        {
+            processed = MetroProcessedStore.Load();
+        }
+        catch (Exception ex)
+        {
+            return (0, "МЕТРО: не може да се прочете списъкът с обработените фактури — " + ex.Message);
+        }
+
         var created = 0;
         string? lastErr = null;
 
@@ -165,8 +174,19 @@ public sealed class MetroInboxService
                 // The stub must exist on disk before the adapter fills it, and row notes are
                 // applied last so they see the rows the adapter wrote.
                 WriteStubXml(dest);
-                var erp = ErpDraftAdapterFactory.Create(settings);
-                await erp.ApplyIncomingDeliveryHeadersAsync(settings, dest, meta, managerApi, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    var erp = ErpDraftAdapterFactory.Create(settings);
+                    await erp.ApplyIncomingDeliveryHeadersAsync(settings, dest, meta, managerApi, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // No half-made draft is left behind; the next run writes it under the same name.
+                    File.Delete(dest);
+                    File.Delete(ElectronicDeliveryMapMeta.MetaPathFor(dest));
+                    throw;
+                }
+
                 ApplyRowNotes(dest, note);
 
                 processed.Add(inv.TransactionId);

@@ -14,8 +14,8 @@ public static class MetroProcessedStore
         Path.Combine(AppContext.BaseDirectory, "metro-processed-transactions.json");
 
     /// <summary>
-    /// A missing or unreadable file yields an empty set, which makes every invoice in the window
-    /// eligible again.
+    /// A missing file yields an empty set, which makes every invoice in the window eligible again.
+    /// An unreadable or malformed file throws, so no caller saves an emptied set over the stored IDs.
     /// </summary>
     public static HashSet<string> Load()
     {
@@ -29,7 +29,7 @@ public static class MetroProcessedStore
             var list = JsonConvert.DeserializeObject<List<string>>(json) ?? new List<string>();
             return new HashSet<string>(list.Where(s => !string.IsNullOrWhiteSpace(s)), StringComparer.OrdinalIgnoreCase);
         }
-        catch
+        catch (FileNotFoundException)
         {
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
