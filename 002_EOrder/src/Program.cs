@@ -131,8 +131,7 @@ internal static class Program
             SqlResolveResult configResolved = SqlConnectionResolver.Resolve(forcePrintCenterRefresh: false, forceEnvRefresh: false);
             if (configResolved.Ok && configResolved.Settings is not null)
             {
-                string eik = MicroinvestConfiguration.EnsureEikToken(configResolved.Settings.ConnectionString).Item3;
-                extra.AppendLine(eik);
+                extra.AppendLine(MicroinvestConfiguration.EnsureEikToken(configResolved.Settings.ConnectionString).Message);
             }
             else
             {
