@@ -71,10 +71,10 @@ public sealed class MicroinvestDraftAdapter : IErpDraftAdapter
 
         ApplyLocalObjectOperator(settings, meta);
 
-        // Enrichment runs only when some line maps to a real good other than id 1; lines mapped
-        // only to id 1 skip the API round trip.
+        // Enrichment runs only when some line maps to a real good other than the service good;
+        // lines mapped only to the service good skip the API round trip.
         if (managerApi != null && meta.Lines is { Count: > 0 }
-            && meta.Lines.Exists(l => l.SelectedBuyerGoodId is > 0 and not 1))
+            && meta.Lines.Exists(l => l.SelectedBuyerGoodId is > 0 and not ElectronicDeliveryMapMeta.ServiceGoodId))
         {
             await DeliveryMappedLineEnricher.EnrichAsync(settings, managerApi, meta, cancellationToken).ConfigureAwait(false);
             // The discount is applied again after enrichment, which may have replaced line data on
@@ -111,8 +111,8 @@ public sealed class MicroinvestDraftAdapter : IErpDraftAdapter
         CancellationToken cancellationToken = default)
     {
         // This runs only when an operator is signed in, no object is chosen yet and the API is
-        // available. A single object is taken even with a non-positive id, but line 137 then
-        // rejects it.
+        // available. A single object is taken even with a non-positive id, but the check below
+        // then rejects it.
         if (settings.SelectedUserId <= 0) return;
         if (settings.SelectedObjectId > 0 || managerApi is null) return;
 

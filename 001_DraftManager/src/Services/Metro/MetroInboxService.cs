@@ -360,8 +360,8 @@ public sealed class MetroInboxService
             {
                 // Any unmatched line makes the whole draft require mapping and blocks it from
                 // becoming active.
-                line.SelectedBuyerGoodId = 1;
-                line.SelectedBuyerName = "Служебна стока";
+                line.SelectedBuyerGoodId = ElectronicDeliveryMapMeta.ServiceGoodId;
+                line.SelectedBuyerName = ElectronicDeliveryMapMeta.ServiceGoodName;
                 line.SelectedBuyerMeasure = a.Measure;
                 line.UsedServiceGood = true;
                 line.Mapped = false;
