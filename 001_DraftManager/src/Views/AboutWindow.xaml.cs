@@ -104,7 +104,7 @@ public partial class AboutWindow : Window
             _availableUpdate = info is { IsNewerThanCurrent: true } ? info : null;
             if (_availableUpdate != null)
             {
-                BtnAppUpdate.Content = $"⬆ {"Обнови Fast-EDI"} ({_availableUpdate.VersionName})";
+                BtnAppUpdate.Content = $"⬆ Обнови Fast-EDI ({_availableUpdate.VersionName})";
                 BtnAppUpdate.Visibility = Visibility.Visible;
             }
             else
