@@ -24,7 +24,6 @@ namespace DraftManager
 
             try
             {
-                // 1) 先抓「目前這支 exe」內嵌的 icon（最穩）
                 string? exePath = Environment.ProcessPath;
                 // ProcessPath can be null, so fall back to the assembly location, which is empty
                 // for single-file apps.
@@ -41,7 +40,6 @@ namespace DraftManager
                     if (_winFormsIcon != null) return _winFormsIcon;
                 }
 
-                // 2) 退而求其次：找程式旁邊的外部 ico 檔
                 string[] candidates =
                 {
                     Path.Combine(AppContext.BaseDirectory, "DraftManager.ico"),
@@ -60,7 +58,6 @@ namespace DraftManager
             }
             catch
             {
-                // 不要讓 icon 取不到就整個 app 崩掉
             }
 
             // Any exception, such as an unreadable file, also ends here with null instead of
